@@ -297,6 +297,8 @@ namespace SpeedtestCustom
             string str_down = string.Empty;
             string str_down_unit = string.Empty;
             HtmlDocument doc = new HtmlDocument();
+            // SelectNodes then returns an empty collection, not null, where nothing matches.
+            doc.OptionEmptyCollection = true;
 
             string html = null;
 
@@ -338,7 +340,7 @@ namespace SpeedtestCustom
 
             // Without auto-click, the flag flips once the init div disappears, meaning the user
             // has started the test.
-            if (!_clicked_it)
+            if (!_clicked_it && !_autoClick)
             {
                 if (readyToClick(divNodes))
                 {
@@ -553,7 +555,7 @@ namespace SpeedtestCustom
 
         private void WvSpeedTest_Unloaded(object sender, RoutedEventArgs e)
         {
-            wvSpeedTest.Dispose();
+            StopBackgroundThread();
         }
 
         private void WvSpeedTest_LongRunningScriptDetected(object sender, WebViewControlLongRunningScriptDetectedEventArgs e)
