@@ -38,7 +38,7 @@ namespace SpeedtestConsole
         {
             if (STWebView.CheckIfCompatible(false, _url))
             {
-                var thread = new Thread((ThreadStart)(() =>
+                var thread = new Thread(() =>
                 {
                     try
                     {
@@ -67,7 +67,7 @@ namespace SpeedtestConsole
                     {
                         Console.WriteLine(@"Exception in interop - " + e.ToString());
                     }
-                }));
+                });
                 // The WPF window needs an STA thread, so this must be set before Start.
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();
